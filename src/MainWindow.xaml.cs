@@ -194,7 +194,7 @@ public partial class MainWindow : Window
 
     private static int PopCount(uint v) { int c = 0; while (v != 0) { c += (int)(v & 1); v >>= 1; } return c; }
 
-    private static List<string> GetSubnetHosts(string subnet)
+    internal static List<string> GetSubnetHosts(string subnet)
     {
         var parts = subnet.Split('/');
         var baseIp = parts[0];
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         return results;
     }
 
-    private static async Task<DeviceRow> QueryDeviceAsync(string ip)
+    internal static async Task<DeviceRow> QueryDeviceAsync(string ip)
     {
         var row = new DeviceRow { Ip = ip, Hostname = "—", Status = "—", Internet = "—", Cloud = "—", System = "—" };
         try
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         d.UpToDate        = cmp <= 0;
     }
 
-    private static int CompareVersions(string a, string b)
+    internal static int CompareVersions(string a, string b)
     {
         // Compares dot-separated parts numerically; missing or non-numeric parts count as 0.
         // Example: "1.10" > "1.9", "2.0" == "2", and "1.2-rc" equals "1.0", because "2-rc" fails
