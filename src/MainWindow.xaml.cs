@@ -209,7 +209,9 @@ public partial class MainWindow : Window
         uint network = baseU & netmask;
         long hostBits = (~netmask) & 0xFFFFFFFFu;
         long total    = hostBits;
-        if (total > 254) total = 254;
+        // From a /24 up the broadcast address is left out, and wider networks are swept only up
+        // to a /16 (65534 hosts, several minutes) so that a /8 still ends.
+        if (total > 254) total = Math.Min(total - 1, 65534);
         var list = new List<string>((int)total);
         for (uint i = 1; i <= total; i++) list.Add(UIntToIp(network + i));
         return list;
@@ -225,7 +227,7 @@ public partial class MainWindow : Window
         var hosts = GetSubnetHosts(subnet);
         progress?.Report($"Pinging {hosts.Count} host(s)...");
 
-        // At most 64 pings are in flight at once, each waiting up to 500 ms, so a full 254-host
+        // At most 64 pings are in flight at once, each waiting up to 500 ms, so a 254-host
         // sweep takes roughly 2 seconds.
         using var sem = new SemaphoreSlim(64);
         await Task.WhenAll(hosts.Select(async ip =>

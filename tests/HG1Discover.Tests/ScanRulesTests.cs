@@ -17,6 +17,15 @@ public class ScanRulesTests
     }
 
     [Fact]
+    public void A22IsSweptPastItsFirst254Addresses()
+    {
+        var hosts = MainWindow.GetSubnetHosts("10.20.28.0/22");
+
+        Assert.Equal(1022, hosts.Count);
+        Assert.Equal("10.20.31.254", hosts[^1]);
+    }
+
+    [Fact]
     public void APrefixThatIsNotANumberThrows() =>
         Assert.Throws<FormatException>(() => MainWindow.GetSubnetHosts("10.20.30.0/x"));
 
