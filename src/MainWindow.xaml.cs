@@ -399,17 +399,17 @@ public partial class MainWindow : Window
     }
 
     // ─── Open browser on double-click ────────────────────────────────────────
-    private void ResultsGrid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void ResultsGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (ResultsGrid.SelectedItem is not DeviceRow row) return;
         if (string.IsNullOrWhiteSpace(row.Ip)) return;
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo($"http://{row.Ip}/")
+            var psi = new ProcessStartInfo($"http://{row.Ip}/")
             {
                 UseShellExecute = true,   // delegates to the OS default browser
             };
-            System.Diagnostics.Process.Start(psi);
+            Process.Start(psi);
         }
         catch (Exception ex)
         {
@@ -427,7 +427,7 @@ public partial class MainWindow : Window
         }
         ScanButton.IsEnabled        = false;
         ScanButton.Content          = "Scanning…";
-        Progress.Visibility         = System.Windows.Visibility.Visible;
+        Progress.Visibility         = Visibility.Visible;
         // The grid is emptied before the scan, so a failed scan leaves no rows from the previous
         // run.
         Devices.Clear();
@@ -485,7 +485,7 @@ public partial class MainWindow : Window
         {
             ScanButton.IsEnabled  = true;
             ScanButton.Content    = "Scan";
-            Progress.Visibility   = System.Windows.Visibility.Collapsed;
+            Progress.Visibility   = Visibility.Collapsed;
         }
     }
 }
