@@ -204,11 +204,10 @@ public partial class MainWindow : Window
         uint baseU  = IpToUInt(baseIp);
         // Mask with the top prefix bits set; prefix 0 is special-cased because shifting a uint by
         // 32 keeps the value unchanged instead of clearing it. Example: /24 gives 0xFFFFFF00, so
-        // hostBits is 255.
+        // total is 255.
         uint netmask = prefix == 0 ? 0 : 0xFFFFFFFFu << (32 - prefix);
         uint network = baseU & netmask;
-        long hostBits = (~netmask) & 0xFFFFFFFFu;
-        long total    = hostBits;
+        long total   = (~netmask) & 0xFFFFFFFFu;
         // From a /24 up the broadcast address is left out, and wider networks are swept only up
         // to a /16 (65534 hosts, several minutes) so that a /8 still ends.
         if (total > 254) total = Math.Min(total - 1, 65534);
